@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Xml.Linq;
 using Xunit;
 
@@ -96,6 +97,19 @@ namespace Cognex.Designer.Deployer.Internal
 				@"/ProjectFolder=C:\Users\operator\Desktop\Alsaren Files\DraviTo.00.24", "first", "second" }, args.Skip(1));
 			Assert.Contains("Install folder not registered.", result.Item2);
 			Assert.DoesNotContain("incompatible", result.Item2);
+		}
+
+		[Fact]
+		public void PassesDeployFolderWithNonAsciiLetter()
+		{
+			string deployFolder = Directory.CreateDirectory(Path.Combine(temp, "Déployé")).FullName;
+			launcher = Path.Combine(deployFolder, "Launcher.exe");
+			File.Copy(Path.Combine(BinFolder, "Launcher.exe"), launcher);
+			Register("4.4.3", "ApiVersion=4.4", "Path=" + Install("installed"));
+
+			string[] args = Arguments(Run().Item1);
+
+			Assert.Equal(deployFolder + "/", Encoding.Unicode.GetString(Convert.FromBase64String(args[0].Substring("/enc_runtime=".Length))));
 		}
 
 		[Fact]
