@@ -103,8 +103,8 @@ namespace Cognex.Designer.Deployer.Internal
 		public void PassesDeployFolderWithNonAsciiLetter()
 		{
 			string deployFolder = Directory.CreateDirectory(Path.Combine(temp, "Déployé")).FullName;
+			File.Copy(launcher, Path.Combine(deployFolder, "Launcher.exe"));
 			launcher = Path.Combine(deployFolder, "Launcher.exe");
-			File.Copy(Path.Combine(BinFolder, "Launcher.exe"), launcher);
 			Register("4.4.3", "ApiVersion=4.4", "Path=" + Install("installed"));
 
 			string[] args = Arguments(Run().Item1);
