@@ -54,13 +54,12 @@ namespace Cognex.Designer.Deployer.Internal
 				}
 
 				var runtimeArgs = new StringBuilder();
-				var unicodeEncoding = Encoding.Unicode;
 				string deployFolder = AppDomain.CurrentDomain.BaseDirectory;
 				// The trailing backslash is trimmed before encoding so the runtime receives the
 				// folder without it. For example, "C:\Deploy\" becomes the 18 UTF-16 bytes of "C:\Deploy",
 				// which encode to 24 Base64 characters, so spaces or quotes in the folder cannot
 				// split the argument.
-				string base64DeployFolder = Convert.ToBase64String(unicodeEncoding.GetBytes(deployFolder.TrimEnd('\\')));
+				string base64DeployFolder = Convert.ToBase64String(Encoding.Unicode.GetBytes(deployFolder.TrimEnd('\\')));
 				runtimeArgs.AppendFormat("/enc_runtime={0} ", base64DeployFolder);
 				runtimeArgs.AppendFormat("/RuntimeScale={0} ", "None");
 				runtimeArgs.AppendFormat("/password={0} ", "<runtime-password>");
